@@ -24,7 +24,9 @@ internal sealed class Program
     private static readonly string LogFilePath =
         Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            "Ixdalin\\VMS\\Log\\",
+            "Ixdalin",
+            "VMS",
+            "Log",
             "BvmsSvcPreReqInstaller.log");
 
         #region Main
