@@ -122,8 +122,7 @@ namespace Ixdalin.Vms.Installer.Utility
             var mode = InstallationMode.Unknown;
 
             // An option given as the last argument makes args[++i] throw IndexOutOfRangeException.
-            // It is caught below, and the mode parsed so far is still returned, so the command may
-            // run without that option's value.
+            // It is caught below and, like an unrecognized token, returns Unknown.
             try
             {
                 for (int i = 0; i < args.Length; ++i)
@@ -188,6 +187,7 @@ namespace Ixdalin.Vms.Installer.Utility
             catch (Exception e)
             {
                 Console.Error.WriteLine("Invalid parameters: " + e.Message);
+                return InstallationMode.Unknown;
             }
 
             // Defaults apply even when the option was given with a blank value. These names must

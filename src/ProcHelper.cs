@@ -25,6 +25,8 @@ namespace Ixdalin.Vms.Installer.Utility
                 proc = Process.Start(startInfo);
                 if (proc != null)
                 {
+                    // Standard error is read to its end first, so a child that fills the pipe does not block.
+                    proc.StandardError.ReadToEnd();
                     proc.WaitForExit();
 
                     // Only exit code zero counts as success; a nonzero code, a null process or any
