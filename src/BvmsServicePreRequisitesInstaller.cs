@@ -495,8 +495,8 @@ COMMAND
         /// </summary>
         static X509Certificate2 InstallOrReplaceServerCertificate(X509Certificate2 rootCaCert, string serverCertCommonName, string serverCertKeyContainerName)
         {
-            // 3072 is also the minimum CreateCertificateForServer accepts; a smaller value throws.
-            var serverCert = CertHelper.CreateCertificateForServer(rootCaCert, serverCertCommonName, serverCertKeyContainerName, 3072);
+            // This key length is also the minimum CreateCertificateForServer accepts; a smaller value throws.
+            var serverCert = CertHelper.CreateCertificateForServer(rootCaCert, serverCertCommonName, serverCertKeyContainerName, Defines.ServerCertificate.KeyLength);
             CertHelper.Install(serverCert, StoreName.My, StoreLocation.LocalMachine, true, true);
             return serverCert;
         }

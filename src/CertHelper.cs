@@ -62,11 +62,11 @@ namespace Ixdalin.Vms.Installer.Utility
             if (String.IsNullOrWhiteSpace(keyContainerName))
                 throw new ArgumentException("keyContainerName");
 
-            if (keySizeInBits < 3072)
+            if (keySizeInBits < Defines.MinimumKeyLength)
                 throw new ArgumentOutOfRangeException("keySizeInBits", keySizeInBits,
-                    string.Format("Minimum key length: {0}", 3072));
+                    string.Format("Minimum key length: {0}", Defines.MinimumKeyLength));
 
-            CspParameters cspParams = new CspParameters(1, "Microsoft Strong Cryptographic Provider", keyContainerName)
+            CspParameters cspParams = new CspParameters(Defines.ServerCertificate.CryptoServiceProviderTypeCode, "Microsoft Strong Cryptographic Provider", keyContainerName)
             {
                 Flags = CspProviderFlags.UseMachineKeyStore
             };
