@@ -63,12 +63,12 @@ namespace Ixdalin.Vms.Installer.Utility
                 out excludeRootCaCertLegacy,
                 out serverCertCommonName, out serverCertKeyContainerName);
 
-            ReturnCode r;
+            ReturnCode returnCode;
             switch (mode)
             {
                 case InstallationMode.Server:
                 {
-                    r = InstallCertServer(
+                    returnCode = InstallCertServer(
                         rootCaCertFilePath, rootCaCertPassword,
                         serverCertCommonName, serverCertKeyContainerName,
                         excludeRootCaCertLegacy);
@@ -76,34 +76,34 @@ namespace Ixdalin.Vms.Installer.Utility
                 }
                 case InstallationMode.Client:
                 {
-                    r = InstallCertClient(
+                    returnCode = InstallCertClient(
                         rootCaCertFilePath, rootCaCertPassword,
                         excludeRootCaCertLegacy);
                     break;
                 }
                 case InstallationMode.Deinstall:
                 {
-                    r = DeinstallCerts(rootCaCertCommonName, serverCertCommonName);
+                    returnCode = DeinstallCerts(rootCaCertCommonName, serverCertCommonName);
                     break;
                 }
                 case InstallationMode.Verification:
                 {
-                    r = VerifyCerts(rootCaCertCommonName, serverCertCommonName);
+                    returnCode = VerifyCerts(rootCaCertCommonName, serverCertCommonName);
                     break;
                 }
                 default:
                 {
                     ShowHelp();
-                    r = ReturnCode.InvalidArguments;
+                    returnCode = ReturnCode.InvalidArguments;
                     break;
                 }
             }
 
             // Only failures are reported on stderr; success prints nothing and returns 0.
-            if (r != ReturnCode.Success)
+            if (returnCode != ReturnCode.Success)
                 Console.Error.WriteLine(string.Format("Finished with error code '{0}' ({1}).",
-                    (int)r, r));
-            return (int)r;
+                    (int)returnCode, returnCode));
+            return (int)returnCode;
         }
 
         /// <summary>
@@ -116,7 +116,6 @@ namespace Ixdalin.Vms.Installer.Utility
             out bool excludeRootCaCertLegacy,
             out string serverCertCommonName, out string serverCertKeyContainerName)
         {
-            string arg;
             rootCaCertFilePath = rootCaCertPassword = rootCaCertCommonName = serverCertCommonName = serverCertKeyContainerName = null;
             excludeRootCaCertLegacy = false;
             var mode = InstallationMode.Unknown;
@@ -126,7 +125,7 @@ namespace Ixdalin.Vms.Installer.Utility
             try
             {
                 for (int i = 0; i < args.Length; ++i)
-                    switch (arg = args[i])
+                    switch (args[i])
                     {
                         case "install-client":
                         {

@@ -264,8 +264,7 @@ namespace Ixdalin.Vms.Installer.Utility
 
             cspParams.CryptoKeySecurity.AddAccessRule(accessRule);
             
-            var rsa2 = new RSACryptoServiceProvider(cspParams);
-            rsa2.Dispose();
+            new RSACryptoServiceProvider(cspParams).Dispose();
         }
 
         /// <summary>
