@@ -27,7 +27,7 @@ internal sealed class Commands
     /// <summary>
     /// Initializes a new instance of the <see cref="Commands"/> class with the given services.
     /// </summary>
-    public Commands(DelegateLogger logger, ICertificateService certificateService, Foundation.Core.Security.Certificates.ICryptoKeyService cryptoKeyService)
+    public Commands(DelegateLogger logger, ICertificateService certificateService, ICryptoKeyService cryptoKeyService)
     {
         // Captured once so every validity check in one run uses the same instant; a certificate is
         // not judged valid in one step and expired in the next.
@@ -388,11 +388,11 @@ internal sealed class Commands
     {
         // Matches certificates of this descriptor's id whose thumbprint differs from the one to
         // keep; the kept certificate itself is never removed.
-        static Func<X509Certificate2, bool> IsObsolete(CertificateId certificateId, X509Certificate2 t)
+        static Func<X509Certificate2, bool> IsObsolete(CertificateId certificateId, X509Certificate2 certificateToKeep)
         {
             return CertificatePredicates.And(
                 CertificatePredicates.MatchesCertificateId(certificateId),
-                CertificatePredicates.Not(CertificatePredicates.HasThumbprint(t.Thumbprint)));
+                CertificatePredicates.Not(CertificatePredicates.HasThumbprint(certificateToKeep.Thumbprint)));
         }
 
         Context.Logger.LogInfo($"Uninstalling obsolete certificates matching '{certificateDescriptor.CertificateInfo.Id}' (keeping '{CertificateHelper.ToLogString(certificateToKeep)}')");
